@@ -56,8 +56,8 @@ namespace Eldetec.StudioUpdater.Core
                     updatingResult = Automation.ScriptExecutor.RunScript(AppDomain.CurrentDomain.BaseDirectory + @"\Scripts\UpdateEnvironment.ps1",
                             new System.Collections.Generic.Dictionary<string, string>()
                             {
-                                { "ApplicationFilesPath", activationResult.FullName},
-                                { "RennorioApplicationFolderPath", Path.GetFullPath(rennorioApplicationFolderPath) }
+                                { Automation.ScriptsConstants.ApplicationFilesPathParameterName, activationResult.FullName},
+                                { Automation.ScriptsConstants.CapegoApplicationFolderPathParameterName, Path.GetFullPath(rennorioApplicationFolderPath) }
                             },
                             logger);
                     
