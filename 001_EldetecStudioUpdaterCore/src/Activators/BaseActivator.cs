@@ -59,7 +59,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 var applicationManifest = await this.DownloadApplicationManifes(clickOncePath, deploymentManifest, cancellationToken).ConfigureAwait(false);
                 this.Logger.Info("Completed downloading of application manifest");
 
-                var subFolders = new List<Version>(Directory.EnumerateFileSystemEntries(FoldersHelper.VersionsStorageFolderPath).Select(x => new Version(x.Split('\\').Last())));
+                var subFolders = new List<Version>(Directory.EnumerateFileSystemEntries(FoldersHelper.VersionsStorageFolderPath).Select(x => new Version(Path.GetFileName(x))));
                 var isVersionExists = false;
                 if (subFolders.Any())
                 {
