@@ -70,8 +70,8 @@ namespace System.Management.Automation
             {
                 using (var process = new Process { StartInfo = startInfo })
                 {
-                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) lock (output) output.Add(new PSObject(e.Data)); };
-                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) lock (this.Streams.Error) this.Streams.Error.Add(new ErrorRecord(e.Data)); };
+                    process.OutputDataReceived += (sender, e) => { if (e.Data != null) output.Add(new PSObject(e.Data)); };
+                    process.ErrorDataReceived += (sender, e) => { if (e.Data != null) this.Streams.Error.Add(new ErrorRecord(e.Data)); };
                     process.Start();
                     process.BeginOutputReadLine();
                     process.BeginErrorReadLine();
