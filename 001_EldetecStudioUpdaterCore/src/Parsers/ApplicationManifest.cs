@@ -23,7 +23,7 @@ namespace Eldetec.StudioUpdater.Core.Parsers
 
     /// <summary>
     /// Turns a ClickOnce application manifest into a map from relative file path to download URI
-    /// and SHA-1 hash.
+    /// and hash, SHA-256 where the digest method names it and SHA-1 otherwise.
     /// </summary>
     public static class ApplicationManifestParser
     {
@@ -63,7 +63,7 @@ namespace Eldetec.StudioUpdater.Core.Parsers
                     new FileEntry(
                         new Uri(applicationManifestUriWithoutName +
                                 dependencyInfo.DependentAssembly.Codebase.Replace('\\', '/')),
-                        dependencyInfo.DependentAssembly.Hash.DigestValue.Value, HashTypeEnum.Sha1));
+                        dependencyInfo.DependentAssembly.Hash.DigestValue.Value, GetHashType(dependencyInfo.DependentAssembly.Hash)));
             }
 
             foreach (var fileInfo in applicationManifestInfo.Files
@@ -72,7 +72,7 @@ namespace Eldetec.StudioUpdater.Core.Parsers
                 applicationFilesWithUri.Add(fileInfo.Name,
                     new FileEntry(
                         new Uri(applicationManifestUriWithoutName + fileInfo.Name.Replace('\\', '/')),
-                        fileInfo.Hash.DigestValue.Value, HashTypeEnum.Sha1));
+                        fileInfo.Hash.DigestValue.Value, GetHashType(fileInfo.Hash)));
             }
 
             // The entry point is stored by assembly name, not by command-line file, and the
@@ -80,6 +80,13 @@ namespace Eldetec.StudioUpdater.Core.Parsers
             return new ApplicationManifest(applicationManifestInfo.EntryPoint.AssemblyIdentity.Name,
                                             new Version(applicationManifestInfo.AssemblyIdentity.Version),
                                             applicationFilesWithUri);
+        }
+
+        private static HashTypeEnum GetHashType(HashInfo hash)
+        {
+            return hash.DigestMethod?.Algorithm?.EndsWith("#sha256", StringComparison.OrdinalIgnoreCase) == true
+                ? HashTypeEnum.Sha256
+                : HashTypeEnum.Sha1;
         }
     }
 
