@@ -90,6 +90,7 @@ namespace EldetecStudioUpdater.Tests
             Assert.False(await Check());
             Assert.Contains("Script execution result - False", Deployment.SystemLog);
             Assert.True(File.Exists(Deployment.VersionFolder + "locker"));
+            Assert.Empty(File.ReadAllText(Deployment.VersionFolder + "locker"));
 
             blocking.Delete(true);
             Assert.True(await Check());

@@ -68,7 +68,7 @@ namespace Eldetec.StudioUpdater.Core
                     // plus "locker", a sibling of that folder rather than a file inside it.
                     if (!updatingResult)
                     {
-                        File.Create(activationResult.FullName + "locker");
+                        File.Create(activationResult.FullName + "locker").Dispose();
                     }
                 }
 
@@ -91,7 +91,7 @@ namespace Eldetec.StudioUpdater.Core
                     && activationResult.Exists
                     && !File.Exists(activationResult.FullName + "locker"))
                 {
-                    File.Create(activationResult.FullName + "locker");
+                    File.Create(activationResult.FullName + "locker").Dispose();
                 }
                 
                 return false;
