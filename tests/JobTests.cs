@@ -43,6 +43,20 @@ namespace EldetecStudioUpdater.Tests
         }
 
         [Fact]
+        public void ACheckThatCannotStartForMissingSettingsIsLogged()
+        {
+            var configFile = Path.GetTempFileName();
+            File.WriteAllText(configFile, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("CapegoApplicationFolderPath", "Unset"));
+            var domain = AppDomain.CreateDomain("MissingSettings", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
+            domain.DoCallBack(RunCheck);
+            var result = (bool)domain.GetData("result");
+            AppDomain.Unload(domain);
+
+            Assert.False(result);
+            Assert.Contains("System.ArgumentNullException", Deployment.SystemLog);
+        }
+
+        [Fact]
         public async Task FetchesEveryListedFileAndTheManifestsIntoTheVersionFolder()
         {
             Assert.True(await Check());
@@ -146,6 +160,11 @@ namespace EldetecStudioUpdater.Tests
         {
             return new UpdateApplicationTask(LogExtension.GetSystemLogger())
                 .ExecuteAsync(applicationName, Deployment.Url, Deployment.ApplicationFolder, CancellationToken.None, keepPreviosVersions);
+        }
+
+        private static void RunCheck()
+        {
+            AppDomain.CurrentDomain.SetData("result", StudioUpdaterService.UpdateTask(CancellationToken.None, LogExtension.GetSystemLogger()).Result);
         }
 
         private static string Served(string file)

@@ -122,7 +122,7 @@ namespace ELDETEC.StudioUpdater.Service
             }
             catch (Exception exception)
             {
-                Console.WriteLine(exception);
+                logger.Error(exception);
                 return false;
             }
         }
