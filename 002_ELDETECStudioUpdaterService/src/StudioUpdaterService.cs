@@ -78,28 +78,35 @@ namespace ELDETEC.StudioUpdater.Service
             this.logger.Info("Service has been stopped");
             this.scheduleTimer.Enabled = false;
             this.scheduleTimer.Stop();
-            this.cancellationTokenSource.Cancel();
+            lock (this.scheduleTimer)
+            {
+                this.cancellationTokenSource.Cancel();
+            }
         }
 
         private void ScheduleTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             // Only one update runs at a time. Ticks that arrive while an update is still running
-            // are dropped, not queued.
-            if ((this.updateTask == null) || this.updateTask.IsCompleted)
+            // are dropped, not queued, and so is a tick that a stop overtook. The lock keeps a
+            // tick's new token source from being swapped while OnStop cancels it.
+            lock (this.scheduleTimer)
             {
-                if (this.cancellationTokenSource != null)
+                if (this.scheduleTimer.Enabled && ((this.updateTask == null) || this.updateTask.IsCompleted))
                 {
-                    this.cancellationTokenSource.Dispose();
-                }
+                    if (this.cancellationTokenSource != null)
+                    {
+                        this.cancellationTokenSource.Dispose();
+                    }
 
-                if (this.updateTask != null)
-                {
-                    this.updateTask.Dispose();
-                }
+                    if (this.updateTask != null)
+                    {
+                        this.updateTask.Dispose();
+                    }
 
-                this.logger.Info("Started checking of application");
-                this.cancellationTokenSource = new CancellationTokenSource();
-                this.updateTask = UpdateTask(this.cancellationTokenSource.Token, this.logger);
+                    this.logger.Info("Started checking of application");
+                    this.cancellationTokenSource = new CancellationTokenSource();
+                    this.updateTask = UpdateTask(this.cancellationTokenSource.Token, this.logger);
+                }
             }
         }
 
