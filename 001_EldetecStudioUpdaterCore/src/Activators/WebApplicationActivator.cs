@@ -34,7 +34,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 .DownloadFileAsync(downloadManifestUri, localManifestPath, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (result.StatusCode > HttpStatusCode.BadRequest)
+            if (result.StatusCode >= HttpStatusCode.BadRequest)
             {
                 throw new InvalidOperationException(result.ErrorResponse);
             }
@@ -50,7 +50,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 .DownloadFileAsync(deploymentManifest.ApplicationManifestUri, localApplicationManifestPath, cancellationToken)
                 .ConfigureAwait(false);
 
-            if (result.StatusCode > HttpStatusCode.BadRequest)
+            if (result.StatusCode >= HttpStatusCode.BadRequest)
             {
                 throw new InvalidOperationException(result.ErrorResponse);
             }
@@ -90,7 +90,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                     .DownloadFileAsync(downloadingFileUri, filePath, cancellationToken)
                     .ConfigureAwait(false);
 
-                if (result.StatusCode > HttpStatusCode.BadRequest)
+                if (result.StatusCode >= HttpStatusCode.BadRequest)
                 {
                     throw new InvalidOperationException(result.ErrorResponse);
                 }
