@@ -9,18 +9,18 @@ namespace Eldetec.StudioUpdater.Core.Parsers
     /// </summary>
     public class DeploymentManifest
     {
-        public DeploymentManifest(Version version, Version minimumRequiredVersion, Uri deploymentManifestUri, string localApplicationManifestPath, bool mapFileExtensions)
+        public DeploymentManifest(Version version, Version minimumRequiredVersion, Uri deploymentManifestUri, string applicationManifestCodebase, bool mapFileExtensions)
         {
             Version = version;
             MinimumRequiredVersion = minimumRequiredVersion;
             DeploymentManifestUri = deploymentManifestUri;
             MapFileExtensions = mapFileExtensions;
-            var deploymentManifestUriWithoutName = deploymentManifestUri.ToString();
-            var applicationManifestUriWithoutName =
-                deploymentManifestUriWithoutName.Remove(deploymentManifestUriWithoutName.LastIndexOf("/",
+            var deploymentManifestUriString = deploymentManifestUri.ToString();
+            var applicationManifestUriString =
+                deploymentManifestUriString.Remove(deploymentManifestUriString.LastIndexOf("/",
                     StringComparison.InvariantCulture)) + "/" +
-                localApplicationManifestPath.Replace('\\', '/');
-            ApplicationManifestUri = new Uri(applicationManifestUriWithoutName);
+                applicationManifestCodebase.Replace('\\', '/');
+            ApplicationManifestUri = new Uri(applicationManifestUriString);
         }
 
         public Version Version { get; private set; }
