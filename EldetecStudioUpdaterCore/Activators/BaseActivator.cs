@@ -24,7 +24,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
 
         protected abstract Task<DeploymentManifest> DownloadDeploymentManifest(string applicationUri, string applicationName, CancellationToken cancellationToken);
 
-        protected abstract Task<ApplicationManifest> DownloadApplicationManifes(string applicationPath, DeploymentManifest deploymentManifest, CancellationToken cancellationToken);
+        protected abstract Task<ApplicationManifest> DownloadApplicationManifest(string applicationPath, DeploymentManifest deploymentManifest, CancellationToken cancellationToken);
 
         protected abstract Task<DirectoryInfo> DownloadApplicationFiles(string applicationPath, ApplicationManifest applicationManifest, CancellationToken cancellationToken, bool mapFileExtensions = false, bool replaceExisting = false);
 
@@ -56,7 +56,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 this.Logger.Info("Completed downloading of deployment manifest");
 
                 this.Logger.Info("Started downloading of application manifest");
-                var applicationManifest = await this.DownloadApplicationManifes(clickOncePath, deploymentManifest, cancellationToken).ConfigureAwait(false);
+                var applicationManifest = await this.DownloadApplicationManifest(clickOncePath, deploymentManifest, cancellationToken).ConfigureAwait(false);
                 this.Logger.Info("Completed downloading of application manifest");
 
                 var subFolders = new List<Version>(Directory.EnumerateFileSystemEntries(FoldersHelper.VersionsStorageFolderPath).Select(x => new Version(Path.GetFileName(x))));
@@ -84,11 +84,11 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 else if (File.Exists(lockerFilePath))
                 {
                     this.Logger.Info($"Started restoring of application files. Total files to download - {applicationManifest.ApplicationFiles.Count}.");
-                    var downoladedFolder = await this.DownloadApplicationFiles(versionedFolderPath, applicationManifest, cancellationToken, deploymentManifest.MapFileExtensions, isVersionExists).ConfigureAwait(false);
+                    var downloadedFolder = await this.DownloadApplicationFiles(versionedFolderPath, applicationManifest, cancellationToken, deploymentManifest.MapFileExtensions, isVersionExists).ConfigureAwait(false);
                     this.CopyManifests(FoldersHelper.TemporaryFolderPath, versionedFolderPath + "ManifestFiles\\");
                     File.Delete(lockerFilePath);
                     this.Logger.Info("Completed restoring of application files");
-                    return downoladedFolder;
+                    return downloadedFolder;
                 }
 
                 this.Logger.Info("The latest version of application installed. Nothing to download.");
@@ -106,10 +106,10 @@ namespace Eldetec.StudioUpdater.Core.Activators
             }
         }
 
-        private void CopyManifests(string sourceFolder, string destiantionFolder)
+        private void CopyManifests(string sourceFolder, string destinationFolder)
         {
             this.Logger.Info($"Started copying of manifest files to the destination folder");
-            FoldersHelper.DirectoryCopy(sourceFolder, destiantionFolder, false);
+            FoldersHelper.DirectoryCopy(sourceFolder, destinationFolder, false);
             this.Logger.Info($"Completed copying of manifest files");
         }
     }

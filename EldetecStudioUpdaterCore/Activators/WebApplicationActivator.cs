@@ -42,7 +42,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
             return DeploymentManifestParser.ParseFile(localManifestPath);
         }
 
-        protected override async Task<ApplicationManifest> DownloadApplicationManifes(string applicationPath, DeploymentManifest deploymentManifest, CancellationToken cancellationToken)
+        protected override async Task<ApplicationManifest> DownloadApplicationManifest(string applicationPath, DeploymentManifest deploymentManifest, CancellationToken cancellationToken)
         {
             var localApplicationManifestPath = FoldersHelper.TemporaryFolderPath + deploymentManifest.ApplicationManifestUri.Segments.Last();
 

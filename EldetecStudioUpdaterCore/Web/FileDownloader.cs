@@ -13,24 +13,24 @@ namespace Eldetec.StudioUpdater.Core.Web
     internal class FileDownloader
     {
         private readonly HttpClient httpClient;
-        private const int DefaultTimeOutInSecondes = 180;
+        private const int DefaultTimeOutInSeconds = 180;
 
         public FileDownloader()
         {
-            httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(DefaultTimeOutInSecondes) };
+            httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(DefaultTimeOutInSeconds) };
         }
 
         /// <summary>
         /// Returns a result rather than throwing on a non-success status. Cancellation, network
         /// errors and file errors still propagate as exceptions.
         /// </summary>
-        public async Task<WebRequestResult> DownloadFileAsync(Uri fileRemoutePath, string fileLocalPath, CancellationToken cancellationToken)
+        public async Task<WebRequestResult> DownloadFileAsync(Uri fileRemotePath, string fileLocalPath, CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            if (fileRemoutePath == null)
+            if (fileRemotePath == null)
             {
-                throw new ArgumentNullException(nameof(fileRemoutePath));
+                throw new ArgumentNullException(nameof(fileRemotePath));
             }
 
             if (string.IsNullOrEmpty(fileLocalPath))
@@ -40,7 +40,7 @@ namespace Eldetec.StudioUpdater.Core.Web
 
             // ResponseHeadersRead lets the body be copied as a stream instead of being buffered
             // whole in memory, and the status is known before any file is created.
-            using (var response = await httpClient.GetAsync(fileRemoutePath, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
+            using (var response = await httpClient.GetAsync(fileRemotePath, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false))
             {
                 // On failure no local file is touched, and the response body is kept as the error
                 // text.
@@ -65,9 +65,9 @@ namespace Eldetec.StudioUpdater.Core.Web
         private static async Task<string> ReadErrorFromResponseAsync(HttpResponseMessage response)
         {
             using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-            using (var responeStreamReader = new StreamReader(responseStream))
+            using (var responseStreamReader = new StreamReader(responseStream))
             {
-                return await responeStreamReader.ReadToEndAsync().ConfigureAwait(false);
+                return await responseStreamReader.ReadToEndAsync().ConfigureAwait(false);
             }
         }
     }
