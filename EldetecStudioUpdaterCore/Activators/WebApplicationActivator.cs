@@ -55,8 +55,7 @@ namespace Eldetec.StudioUpdater.Core.Activators
                 throw new InvalidOperationException(result.ErrorResponse);
             }
 
-            var applicationManifest = ApplicationManifestParser.ParseFile(deploymentManifest.ApplicationManifestUri, localApplicationManifestPath);
-            return applicationManifest;
+            return ApplicationManifestParser.ParseFile(deploymentManifest.ApplicationManifestUri, localApplicationManifestPath);
         }
 
         protected override async Task<DirectoryInfo> DownloadApplicationFiles(string applicationPath, ApplicationManifest applicationManifest, CancellationToken cancellationToken, bool mapFileExtensions = false, bool replaceExisting = false)

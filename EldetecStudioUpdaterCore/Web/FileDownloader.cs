@@ -46,10 +46,9 @@ namespace Eldetec.StudioUpdater.Core.Web
                 // text.
                 if (!response.IsSuccessStatusCode)
                 {
-                    var responseStatusCode = response.StatusCode;
                     var errorResponse = await ReadErrorFromResponseAsync(response).ConfigureAwait(false);
 
-                    return new WebRequestResult(responseStatusCode, errorResponse);
+                    return new WebRequestResult(response.StatusCode, errorResponse);
                 }
 
                 using (var webStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
