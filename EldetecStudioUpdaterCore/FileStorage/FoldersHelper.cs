@@ -25,10 +25,10 @@ namespace Eldetec.StudioUpdater.Core.FileStorage
         {
             get
             {
-               var LocalStorePath= System.Configuration.ConfigurationManager.AppSettings["LocalStorePath"];
+               var localStorePath= System.Configuration.ConfigurationManager.AppSettings["LocalStorePath"];
                 // An empty LocalStorePath setting is not null, so it is used instead of the
                 // default.
-                return Environment.ExpandEnvironmentVariables(LocalStorePath==null? DefaultStoragePath:LocalStorePath);           
+                return Environment.ExpandEnvironmentVariables(localStorePath==null? DefaultStoragePath:localStorePath);           
             }
         }
 
