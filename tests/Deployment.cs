@@ -19,7 +19,7 @@ namespace EldetecStudioUpdater.Tests
         public static readonly string ApplicationFolder = Path.GetFullPath("Application");
         public static string Root = Sample;
         private static readonly HttpListener Listener = new HttpListener();
-        private static long systemLogStart, downloadingLogStart;
+        private static int systemLogStart, downloadingLogStart;
 
         static Deployment()
         {
@@ -46,9 +46,9 @@ namespace EldetecStudioUpdater.Tests
             downloadingLogStart = Log("downloading").Length;
         }
 
-        public static string SystemLog => Log("system").Substring((int)systemLogStart);
+        public static string SystemLog => Log("system").Substring(systemLogStart);
 
-        public static string DownloadingLog => Log("downloading").Substring((int)downloadingLogStart);
+        public static string DownloadingLog => Log("downloading").Substring(downloadingLogStart);
 
         private static string Log(string name)
         {

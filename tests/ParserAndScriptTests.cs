@@ -10,10 +10,9 @@ using Xunit;
 namespace EldetecStudioUpdater.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on: the URIs and hash types the manifests give, and a script's errors
-    /// deciding its result.
+    /// The URIs and hash types the manifests give, and a script's errors deciding its result.
     /// </summary>
-    public class RuleTests
+    public class ParserAndScriptTests
     {
         [Fact]
         public void ManifestsGiveTheApplicationManifestUriAndEveryShippedFileUri()

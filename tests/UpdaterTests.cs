@@ -13,12 +13,12 @@ using Xunit;
 namespace EldetecStudioUpdater.Tests
 {
     /// <summary>
-    /// One test a job of shared/JOBS.md, through the service and UpdateApplicationTask against the
-    /// served sample deployment, with the real Scripts/UpdateEnvironment.ps1.
+    /// Runs the service and UpdateApplicationTask against the served sample deployment, with the
+    /// real Scripts/UpdateEnvironment.ps1.
     /// </summary>
-    public class JobTests
+    public class UpdaterTests
     {
-        public JobTests()
+        public UpdaterTests()
         {
             Deployment.Reset();
         }
