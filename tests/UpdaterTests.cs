@@ -45,15 +45,18 @@ namespace EldetecStudioUpdater.Tests
         [Fact]
         public void ACheckThatCannotStartForMissingSettingsIsLogged()
         {
+            // Its own store, so the other domain's log writer does not write over this domain's log.
+            var store = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "/";
             var configFile = Path.GetTempFileName();
-            File.WriteAllText(configFile, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("CapegoApplicationFolderPath", "Unset"));
+            File.WriteAllText(configFile, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile)
+                .Replace("CapegoApplicationFolderPath", "Unset").Replace("<appSettings>", $"<appSettings><add key=\"LocalStorePath\" value=\"{store}\" />"));
             var domain = AppDomain.CreateDomain("MissingSettings", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = configFile });
             domain.DoCallBack(RunCheck);
             var result = (bool)domain.GetData("result");
             AppDomain.Unload(domain);
 
             Assert.False(result);
-            Assert.Contains("System.ArgumentNullException", Deployment.SystemLog);
+            Assert.Contains("System.ArgumentNullException", File.ReadAllText(store + "Logs/system_log.txt"));
         }
 
         [Fact]
