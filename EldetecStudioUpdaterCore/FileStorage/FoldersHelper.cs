@@ -114,8 +114,8 @@ namespace Eldetec.StudioUpdater.Core.FileStorage
 
             foreach (var file in files)
             {
-                var tempPath = Path.Combine(destDirName, file.Name);
-                file.CopyTo(tempPath, true);
+                var destinationPath = Path.Combine(destDirName, file.Name);
+                file.CopyTo(destinationPath, true);
             }
 
             // If copying subdirectories, copy them and their contents to new location.
@@ -123,8 +123,8 @@ namespace Eldetec.StudioUpdater.Core.FileStorage
             {
                 foreach (var subdir in dirs)
                 {
-                    var tempPath = Path.Combine(destDirName, subdir.Name);
-                    DirectoryCopy(subdir.FullName, tempPath, copySubDirs);
+                    var destinationPath = Path.Combine(destDirName, subdir.Name);
+                    DirectoryCopy(subdir.FullName, destinationPath, copySubDirs);
                 }
             }
         }
