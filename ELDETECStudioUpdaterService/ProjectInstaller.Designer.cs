@@ -16,7 +16,7 @@ namespace ELDETEC.StudioUpdater.Service
             this.InitializeComponent();
         }
 
-        private void serviceInstaller1_AfterInstall(object sender, InstallEventArgs e)
+        private void serviceInstaller_AfterInstall(object sender, InstallEventArgs e)
         {
         }
 
@@ -49,7 +49,7 @@ namespace ELDETEC.StudioUpdater.Service
             this.serviceInstaller.DisplayName = "ELDETEC.StudioUpdaterService";
             this.serviceInstaller.ServiceName = "ELDETEC.StudioUpdaterService";
             this.serviceInstaller.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
-            this.serviceInstaller.AfterInstall += new InstallEventHandler(this.serviceInstaller1_AfterInstall);
+            this.serviceInstaller.AfterInstall += new InstallEventHandler(this.serviceInstaller_AfterInstall);
             this.Installers.AddRange(new Installer[] {
                 this.serviceProcessInstaller,
                 this.serviceInstaller,
